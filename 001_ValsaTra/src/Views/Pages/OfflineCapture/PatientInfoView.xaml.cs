@@ -1,0 +1,9 @@
+namespace ValsaTra.Views.Pages.OfflineCapture;
+
+public partial class PatientInfoView
+{
+    public PatientInfoView()
+    {
+        InitializeComponent();
+    }
+}
