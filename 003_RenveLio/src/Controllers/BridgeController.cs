@@ -2,6 +2,7 @@ using RenveLio.Models.Input;
 using RenveLio.Models.Output;
 using RenveLio.Services;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
 
 namespace RenveLio.Controllers;
 

@@ -81,7 +81,7 @@ public static class DependencyInjectionExtensions
                 Path = SchickModalityClient.MODALITY_PATH
             };
             client.BaseAddress = baseUri.Uri;
-        });
+        }).AddPolicyHandler(GetRetryPolicy());
 
         // Same pattern as the modality client, but with the filters path on the shared base URL.
         services.AddHttpClient<ISchickFiltersClient, SchickFiltersClient>((client) =>
@@ -93,7 +93,7 @@ public static class DependencyInjectionExtensions
                 Path = SchickFiltersClient.FILTERS_PATH
             };
             client.BaseAddress = baseUri.Uri;
-        });
+        }).AddPolicyHandler(GetRetryPolicy());
 
         services.AddSingleton<IDeviceIntegration, SchickIntegration>();
     }

@@ -385,9 +385,9 @@ namespace RenveLio.Integrations
                         _logger.Information($"NanoPixIntegration => Connection State: {newConnectionState}");
                         connectionState = newConnectionState;
 
-                        // Any state other than CONNECTION_OK, including a failed read, is reported
+                        // Any state other than Enm_ConnState_OK, including a failed read, is reported
                         // as a disconnection. It is reported once per change.
-                        if (newConnectionState != Enm_ConnectionState.CONNECTION_OK)
+                        if (newConnectionState != Enm_ConnectionState.Enm_ConnState_OK)
                         {
                             // Disconnected!
                             CaptureStatusChanged?.Invoke(this,
@@ -402,23 +402,23 @@ namespace RenveLio.Integrations
 
                         // Readiness is reported only while connected. If the detector state
                         // changes while disconnected, the new value is stored but not announced.
-                        if (newConnectionState == Enm_ConnectionState.CONNECTION_OK)
+                        if (newConnectionState == Enm_ConnectionState.Enm_ConnState_OK)
                         {
                             switch (newDetectorState)
                             {
-                                case Enm_DetectorState.DETECTOR_READY:
+                                case Enm_DetectorState.Enm_State_Ready:
                                     _logger.Debug($"Sensor {deviceInfo.Name} is ready for an exposure");
                                     CaptureStatusChanged?.Invoke(this,
                                         new CaptureStatusEventArgs(DriverType, deviceInfo.Name, CaptureState.Ready, "Waiting for exposure..."));
                                     break;
 
-                                case Enm_DetectorState.DETECTOR_BUSY:
+                                case Enm_DetectorState.Enm_State_Busy:
                                     _logger.Debug($"Sensor {deviceInfo.Name} is busy");
                                     CaptureStatusChanged?.Invoke(this,
                                         new CaptureStatusEventArgs(DriverType, deviceInfo.Name, CaptureState.Capturing, "Reading image..."));
                                     break;
 
-                                case Enm_DetectorState.DETECTOR_SLEEP:
+                                case Enm_DetectorState.Enm_State_Sleeping:
                                     _logger.Debug($"Sensor {deviceInfo.Name} is sleeping");
                                     break;
                             }

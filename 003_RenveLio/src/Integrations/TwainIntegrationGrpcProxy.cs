@@ -145,7 +145,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
         {
             var r = await _client.AcquireImageAsync(new AcquireImageRequest
             {
-                Config = new ConfigRequest { IsDuplexEnabled = config.IsDuplexEnabled },
+                Config = new ConfigRequest { IsDuplexEnabled = config.UseDuplex },
                 DeviceName = deviceInfo.Name
             },
         cancellationToken: cancellationToken);

@@ -1,4 +1,3 @@
-using RenveLio.Helpers;
 using RenveLio.Models.Enums;
 using RenveLio.Models.Events;
 using RenveLio.Models.Input;

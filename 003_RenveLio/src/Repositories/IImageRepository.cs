@@ -15,8 +15,8 @@ public interface IImageRepository
     /// </summary>
     void DeleteByAge(int days, bool uploadedOnly);
     Result DeleteById(string id);
-    Result<(Stream, ImageMetadata)> GetImageById(string id);
-    IEnumerable<(string, ImageMetadata)> Search(CaptureSessionCriteria criteria);
+    Result<(Stream Content, ImageMetadata Metadata)> GetImageById(string id);
+    IEnumerable<(string Id, ImageMetadata Metadata)> Search(CaptureSessionCriteria criteria);
     Result UpdateMetadata(string id, ImageMetadata imageMetadata);
     void MigrateEnumMountTypes();
 }

@@ -34,7 +34,7 @@ public class ImageCleanupBackgroundService : BackgroundService
                 var generalSettings = _settingsService.GetGeneralSettings();
 
                 _logger.Information($"Cleaning up images older than {generalSettings.ImageRetentionDays} days");
-                _imageRepository.DeleteByAge(generalSettings.ImageRetentionDays);
+                _imageRepository.DeleteByAge(generalSettings.ImageRetentionDays, false);
             }
             catch (Exception e)
             {

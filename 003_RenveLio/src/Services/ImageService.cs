@@ -608,7 +608,7 @@ namespace RenveLio.Services
                 return Result.Fail("There are currently no images in the buffer.");
             }
 
-            if (bufferOutputType == BufferOutputType.Image)
+            if (bufferOutputType == BufferOutputType.JPEG)
             {
                 var imgMap = imgFiles.ToDictionary(data => data.Index, data => data.FilePath);
                 // The index is the number in the file name, not a position in the list, so gaps in

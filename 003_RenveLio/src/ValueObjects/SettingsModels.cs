@@ -1,4 +1,3 @@
-using Pelletec.Integration.NanoPix.Models;
 using RenveLio.TypeConverters;
 using DSIO.Api.Sdk.Client.V1;
 
@@ -47,4 +46,23 @@ public class TwainSettings
     public bool EnableWindowFocus { get; set; } = true;
     public bool InProcess { get; set; } = false;
     public int SplashScreenDelayMs { get; set; } = 2000;
+}
+
+/// <summary>
+/// Settings of the service itself; images older than ImageRetentionDays are deleted by the daily
+/// cleanup.
+/// </summary>
+public class GeneralSettings
+{
+    public int ImageRetentionDays { get; set; } = 30;
+}
+
+/// <summary>
+/// Settings for the NanoPix integration; OptimizeContrast doubles the gamma asked for when a
+/// NanoPix image is adjusted.
+/// </summary>
+public class NanoPixSettings
+{
+    public bool Enabled { get; set; }
+    public bool OptimizeContrast { get; set; }
 }

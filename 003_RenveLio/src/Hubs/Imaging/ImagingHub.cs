@@ -1,5 +1,4 @@
 using RenveLio.Extensions;
-using RenveLio.Helpers;
 using RenveLio.Models.Enums;
 using RenveLio.Models.Input;
 using RenveLio.Models.Output;

@@ -1,5 +1,4 @@
 using RenveLio.Common;
-using RenveLio.Helpers;
 using RenveLio.Integrations;
 using RenveLio.Models.Enums;
 using RenveLio.Models.Events;

@@ -8,5 +8,6 @@ public enum DriverType
     Twain,
     Schick,
     Wia,
-    NanoPix
+    NanoPix,
+    RadiologyWorksDementia
 }
