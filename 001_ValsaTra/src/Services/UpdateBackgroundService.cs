@@ -19,7 +19,7 @@ public class UpdateBackgroundService : BackgroundService
     {
         while (!stoppingToken.IsCancellationRequested)
         {
-            await _updateViewModel.CheckForUpdate(UpdateViewModel.UpdateNotificationFlags.UpdateAvailable);
+            await _updateViewModel.CheckForUpdate(UpdateViewModel.UpdateNotificationFlags.UpdateAvailable, true);
             var now = DateTime.Now;
             var midnightTick = now.AddDays(1);
             // Example: at 15:30 on the 3rd this waits 16.5 hours, until 08:00 on the 4th.

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using RenveLio.Dto.Api;
 using RenveLio.Models.Output;
 using CommunityToolkit.Mvvm.ComponentModel;
 

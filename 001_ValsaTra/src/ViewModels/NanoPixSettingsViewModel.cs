@@ -1,6 +1,5 @@
 using ValsaTra.Views.Windows;
 using RenveLio;
-using RenveLio.Api;
 using RenveLio.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

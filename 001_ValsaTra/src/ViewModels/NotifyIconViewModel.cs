@@ -1,7 +1,6 @@
 using ValsaTra.Services;
 using ValsaTra.Views.Windows;
 using RenveLio;
-using RenveLio.Api;
 using RenveLio.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

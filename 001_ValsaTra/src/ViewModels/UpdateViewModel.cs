@@ -72,19 +72,19 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
                 // The last delta is taken as the target version, and only it is compared against
                 // the running version.
                 var lastUpdate = foundUpdates.Last();
-                // Major is compared first, so 2.0.0 over 1.9.5 is Major even though its minor is
+                // Major is compared first, so 2.0.0 over 1.9.5 is Mandatory even though its minor is
                 // lower; the minor check only runs when the major is not greater.
                 if (lastUpdate.Version.Major > newVersion?.Major)
                 {
-                    updateType = UpdateType.Major;
+                    updateType = UpdateType.Mandatory;
                 }
                 else if (lastUpdate.Version.Minor > newVersion?.Minor)
                 {
-                    updateType = UpdateType.Minor;
+                    updateType = UpdateType.Recommended;
                 }
                 else
                 {
-                    updateType = UpdateType.Patch;
+                    updateType = UpdateType.Optional;
                 }
 
                 foundVersion = lastUpdate.Version;
@@ -225,19 +225,19 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
             {
                 // Example: version 3.0.0 already shown today is skipped; the same version shown
                 // yesterday is shown again.
-                case UpdateType.Major:
+                case UpdateType.Mandatory:
                     // Only show a major update notification once a day
                     if (isSameVersion && _updateSettings.LastNotificationDate.HasValue &&
                         _updateSettings.LastNotificationDate.Value.Date == DateTime.Now.Date)
                         return false;
                     break;
-                case UpdateType.Minor:
+                case UpdateType.Recommended:
                     // Only show a minor update notification once a week
                     if (isSameVersion && _updateSettings.LastNotificationDate.HasValue &&
                         _updateSettings.LastNotificationDate.Value.Date >= DateTime.Now.Date.AddDays(-7))
                         return false;
                     break;
-                case UpdateType.Patch:
+                case UpdateType.Optional:
                     // Only show a patch update notification once a month
                     if (_updateSettings.LastNotificationDate.HasValue &&
                         _updateSettings.LastNotificationDate.Value.Date >= DateTime.Now.Date.AddDays(-30))
@@ -246,10 +246,10 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
             }
         }
 
-        // Patch updates are described to the user as minor in the toast text.
-        if (updateType == UpdateType.Patch)
+        // Optional updates are described to the user as recommended in the toast text.
+        if (updateType == UpdateType.Optional)
         {
-            updateType = UpdateType.Minor;
+            updateType = UpdateType.Recommended;
         }
 
         new ToastContentBuilder()

@@ -3,11 +3,16 @@ using System.Windows.Forms;
 using ValsaTra.Services;
 using ValsaTra.Views.Windows;
 using RenveLio;
+using RenveLio.Models.Output;
 using RenveLio.Services;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Win32;
 using Microsoft.Toolkit.Uwp.Notifications;
 using NuGet.Versioning;
 using Serilog;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using Velopack;
 using Velopack.Sources;
 
@@ -40,6 +45,45 @@ namespace RenveLio.Services
         /// Return the semantic version of this application.
         /// </summary>
         public SemanticVersion Version => _semanticVersion;
+
+        /// <summary>
+        /// Describes this machine and this app's version.
+        /// </summary>
+        public MachineInfo GetMachineInfo()
+        {
+            return new MachineInfo
+            {
+                MachineName = Environment.MachineName,
+                UniqueIdentifier = GetMachineId(),
+                OperatingSystem = RuntimeInformation.OSDescription,
+                OperatingSystemVersion = Environment.OSVersion.VersionString,
+                DotNetVersion = RuntimeInformation.FrameworkDescription,
+                AisVersion = Version.ToString()
+            };
+        }
+
+        /// <summary>
+        /// Windows' MachineGuid (set at install, the same on every run); where it can't be read, a
+        /// hash of the machine's name, which is stable too.
+        /// </summary>
+        private string GetMachineId()
+        {
+            try
+            {
+                using var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                using var key = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+                if (key?.GetValue("MachineGuid") is string machineGuid && !string.IsNullOrWhiteSpace(machineGuid))
+                {
+                    return machineGuid;
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.Warning(e, "Could not read the machine GUID; using a hash of the machine name");
+            }
+
+            return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName)));
+        }
 
         /// <summary>
         /// Any failure to fetch or parse the feed is logged and yields an empty list, so callers

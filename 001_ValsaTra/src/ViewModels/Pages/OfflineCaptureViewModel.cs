@@ -95,12 +95,12 @@ namespace ValsaTra.ViewModels.Pages
         private bool _autoCapture;
 
         /// <summary>
-        /// Only Started and Capturing have a colour. Null and every other state, including Stopped
+        /// Only Ready and Capturing have a colour. Null and every other state, including Finished
         /// and Error, map to Transparent.
         /// </summary>
         public string CaptureColor => CurrentCaptureState switch
         {
-            CaptureState.Started => "#27AE60",
+            CaptureState.Ready => "#27AE60",
             CaptureState.Capturing => "#D5AC31",
             _ => "Transparent"
         };
@@ -173,7 +173,7 @@ namespace ValsaTra.ViewModels.Pages
             var lastSession = _imageService.Search(new CaptureSessionCriteria
             {
                 DateTime = startTime,
-                DateFilterType = DateFilterType.DateAfter,
+                DateFilterType = DateFilterType.After,
                 IncludeUploaded = true
             }).FirstOrDefault();
 
@@ -284,7 +284,7 @@ namespace ValsaTra.ViewModels.Pages
                     MountLayout = PatientViewModel.MountLayout,
                     MountId = PatientViewModel.MountId,
                     PatientId = PatientViewModel.PatientId,
-                    CaptureApp = CaptureApp.ImagingService
+                    CaptureApp = CaptureApp.Offline
                 }, OnImageCaptured);
 
             // IsCapturing is set before the await so that Start, Refresh and Done are disabled
@@ -465,12 +465,12 @@ namespace ValsaTra.ViewModels.Pages
         private void DeviceService_CaptureStatusChanged(CaptureStatusEventArgs statusEventArgs)
         {
             // All state handling runs on the UI thread because it touches bound properties and
-            // command state. A Stopped event, or an Error event that has a message, ends the
+            // command state. A Finished event, or an Error event that has a message, ends the
             // session through Stop and never sets CurrentCaptureState. An Error event with no
             // message falls through and is stored as the current state.
             System.Windows.Application.Current.Dispatcher.BeginInvoke(async () =>
             {
-                if (statusEventArgs.State == CaptureState.Stopped)
+                if (statusEventArgs.State == CaptureState.Finished)
                 {
                     await Stop();
                     return;

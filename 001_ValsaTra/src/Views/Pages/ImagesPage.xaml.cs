@@ -2,7 +2,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ValsaTra.Services;
 using ValsaTra.ViewModels.Pages;
-using RenveLio.Dto.Api;
 using FluentResults;
 using Wpf.Ui.Controls;
 using ICommand = System.Windows.Input.ICommand;

@@ -2,12 +2,9 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using RenveLio.Dto.Api;
 using ValsaTra.ViewModels.Pages;
 using ValsaTra.Views.Pages.OfflineCapture;
 using Image = Wpf.Ui.Controls.Image;
-using ValsaTra.Services.Imaging;
-using ValsaTra.Services.State;
 using ValsaTra.Views.Windows;
 using RenveLio.Models.Output;
 
