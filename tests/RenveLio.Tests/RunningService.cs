@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -47,10 +48,47 @@ public sealed class RunningService : IAsyncDisposable
         return connection;
     }
 
+    /// <summary>
+    /// Waits for something the service does in the background.
+    /// </summary>
+    public static async Task Until(Func<bool> condition, int seconds = 15)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
+            await Task.Delay(100);
+        }
+    }
+
     public async ValueTask DisposeAsync()
     {
         Http.Dispose();
         await Host.StopAsync();
         Host.Dispose();
+    }
+}
+
+/// <summary>
+/// What the hub pushes to one client method, in the order it arrives.
+/// </summary>
+public sealed class Received<T>
+{
+    private readonly Channel<T> _channel = Channel.CreateUnbounded<T>();
+
+    public Received(HubConnection hub, string method) => hub.On<T>(method, item => _channel.Writer.TryWrite(item));
+
+    public async Task<T> Next(int seconds = 15) => await _channel.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(seconds));
+
+    public async Task<T> WaitFor(Func<T, bool> match)
+    {
+        while (true)
+        {
+            var item = await Next();
+            if (match(item))
+            {
+                return item;
+            }
+        }
     }
 }

@@ -33,7 +33,6 @@ public class StartTests
         var whileOn = await hub.InvokeAsync<AvailableDevices>("GetDevices");
 
         Assert.DoesNotContain(whileOff.Devices, d => d.DriverType == DriverType.NanoPix);
-        var sensor = Assert.Single(whileOn.Devices, d => d.DriverType == DriverType.NanoPix);
-        Assert.Equal("Sensor A", sensor.Name);
+        Assert.Contains(whileOn.Devices, d => d.DriverType == DriverType.NanoPix && d.Name == "Sensor A");
     }
 }

@@ -38,11 +38,11 @@ namespace RenveLio.Hubs.Imaging
         }
 
         public async Task<IHubResponse> AcquireImage(DriverType driverType, string deviceName,
-            AcquireImageConfig config, CancellationToken token)
+            AcquireImageConfig config)
         {
-            // Linked so the scan stops when either the caller cancels or the client connection
-            // drops.
-            var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, Context.ConnectionAborted);
+            // Linked so the scan stops when the client connection drops; SignalR hands a hub
+            // method no token of the caller's.
+            var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(Context.ConnectionAborted);
             var result = await _deviceService.AcquireImageAsync(driverType, deviceName, config, tokenSource.Token);
 
             if (result.IsFailed)

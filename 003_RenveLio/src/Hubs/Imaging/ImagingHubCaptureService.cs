@@ -71,7 +71,7 @@ public class ImagingHubCaptureService : IImagingHubCaptureService
         // Not awaited: Start returns Ok before capture begins, and start-up failures are only
         // logged, never reported to the caller.
         Task.Factory.StartNew(() => session.StartCapturingAsync(driverType, deviceName), TaskCreationOptions.LongRunning)
-            .ContinueWith(task =>
+            .Unwrap().ContinueWith(task =>
         {
             if (task.IsFaulted)
             {
@@ -82,6 +82,12 @@ public class ImagingHubCaptureService : IImagingHubCaptureService
             if (task.IsCanceled)
             {
                 _logger.Warning("Capture session for {connectionId} was canceled", connectionId);
+                return;
+            }
+
+            if (task.Result.IsFailed)
+            {
+                _logger.Warning("Capture session for {connectionId} failed to start: {errors}", connectionId, string.Join(" ", task.Result.Errors.Select(e => e.Message)));
                 return;
             }
 
