@@ -8,7 +8,8 @@ namespace RenveLio.Tests;
 public static class TestImages
 {
     /// <summary>
-    /// A grey gradient; 16-bit as a sensor gives it, or 8-bit colour as a scanner page.
+    /// A grey gradient with a dark square in the middle; 16-bit as a sensor gives it, or 8-bit
+    /// colour as a scanner page.
     /// </summary>
     public static Mat Gradient(int width = 64, int height = 48, bool sixteenBit = true)
     {
@@ -18,6 +19,7 @@ public static class TestImages
             var level = (x + 1) * (sixteenBit ? 900 : 3);
             image.ColRange(x, x + 1).SetTo(new Scalar(level, level, level));
         }
+        image.Rectangle(new Rect(width / 4, height / 4, width / 2, height / 2), Scalar.All(sixteenBit ? 500 : 20), -1);
         return image;
     }
 
