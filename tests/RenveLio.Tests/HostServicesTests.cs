@@ -65,8 +65,7 @@ public class HostServicesTests
         await using var service = RunningService.Start();
         await using var hub = await service.ConnectHubAsync();
 
-        await RunningService.Until(() => hub.InvokeAsync<AvailableDevices>("GetDevices").Result.Devices
-            .Any(d => d.DriverType == DriverType.Twain && d.Name == "Refreshed Source"));
+        await RunningService.DeviceListed(hub, DriverType.Twain, "Refreshed Source");
     }
 
     [Fact]
@@ -103,8 +102,8 @@ public class HostServicesTests
         await using var service = RunningService.Start();
 
         var repository = service.Get<IImageRepository>();
+        await RunningService.Until(() => repository.GetImageById(deleted).IsFailed);
         Assert.True(repository.GetImageById(kept).IsSuccess);
-        Assert.True(repository.GetImageById(deleted).IsFailed);
         await service.Get<ISettingsService>().Save(new GeneralSettings());
     }
 

@@ -61,6 +61,13 @@ public sealed class RunningService : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Devices are refreshed on a background thread; this waits until the hub lists the device.
+    /// </summary>
+    public static Task DeviceListed(HubConnection hub, RenveLio.Models.Enums.DriverType driverType, string name)
+        => Until(() => hub.InvokeAsync<RenveLio.Models.Output.AvailableDevices>("GetDevices").Result.Devices
+            .Any(d => d.DriverType == driverType && d.Name == name));
+
     public async ValueTask DisposeAsync()
     {
         Http.Dispose();
