@@ -25,6 +25,9 @@ public sealed class RunningService : IAsyncDisposable
         Environment.SetEnvironmentVariable("TWAIN_SOURCES_FOLDER", Path.Combine(DataRoot, "TwainSources"));
         Environment.SetEnvironmentVariable("WIA_DEVICES_FOLDER", Path.Combine(DataRoot, "WiaDevices"));
         Environment.SetEnvironmentVariable("URLS", "http://127.0.0.1:0");
+        // TwainHost's pipe is a socket in the temp folder here; a folder of this run's own keeps
+        // test runs side by side apart.
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(DataRoot, "tmp")).FullName);
     }
 
     public IHost Host { get; }

@@ -17,7 +17,7 @@ namespace RenveLio.Tests;
 /// </summary>
 public class ScanTests
 {
-    private static string TwainSource(string name, int pages)
+    internal static string TwainSource(string name, int pages)
     {
         var folder = Path.Combine(RunningService.DataRoot, "TwainSources", name);
         Directory.CreateDirectory(folder);

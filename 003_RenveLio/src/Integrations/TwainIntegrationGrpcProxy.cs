@@ -93,7 +93,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
 
     public override async Task<Result> StartDeviceAsync(DeviceInfo deviceInfo)
     {   
-        // Each device start launches a new host process and new clients before the RPC is sent.
+        // The host is started, unless it is running already, before the RPC is sent.
         await StartTwainHostAsync();
 
         var r = await _client.StartDeviceAsync(new DeviceInfoRequest { Name = deviceInfo.Name});
@@ -143,6 +143,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
     {
         try
         {
+            await StartTwainHostAsync();
             var r = await _client.AcquireImageAsync(new AcquireImageRequest
             {
                 Config = new ConfigRequest { IsDuplexEnabled = config.UseDuplex },
@@ -261,6 +262,12 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
         await _twainHostSemaphore.WaitAsync();
         try
         {
+            // One host serves live captures and scans alike; a second would listen on the same pipe.
+            if (_twainHostProcess != null)
+            {
+                return;
+            }
+
             _logger.Information("Starting TwainHost...");
 
             var processStartInfo = new ProcessStartInfo
@@ -345,9 +352,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
                 _twainHostProcess = null;
                 _cancellationTokenSource?.Cancel();
                 _cancellationTokenSource = null;
-                // The shared channel is shut down here and never recreated, so the clients created
-                // on the next start use the same channel instance.
-                await _channel.ShutdownAsync();
+                // The channel is kept: the next start's clients reconnect through it to the new host.
                 _client = null;
                 _healthClient = null;
                 // The exit wait is started before Kill so the exit is observed even if the process
