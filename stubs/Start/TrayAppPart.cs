@@ -5,8 +5,12 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using LiteDB;
 using RenveLio;
+using RenveLio.Extensions;
+using RenveLio.Repositories;
 using RenveLio.Services;
+using Serilog;
 
 namespace Start;
 
@@ -25,18 +29,35 @@ public static class TrayAppPart
     }
 
     /// <summary>
-    /// Starts the service; settings given as options are saved and, like the tray app's restart
-    /// after a settings change, take effect on a fresh start of the service.
+    /// Starts the service; settings given as options are saved first, so that they take effect on
+    /// this start, as the tray app's take effect on its next start.
     /// </summary>
     public static IHost Start(params string[] args)
     {
-        var host = StartService();
-        if (args.Length == 0)
+        if (args.Length > 0)
         {
-            return host;
+            SaveSettings(args);
         }
 
-        var settingsService = host.Services.GetRequiredService<ISettingsService>();
+        return StartService();
+    }
+
+    /// <summary>
+    /// Saves through the service's own settings service, over its database, before the service
+    /// runs.
+    /// </summary>
+    private static void SaveSettings(string[] args)
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<ILogger>(Serilog.Core.Logger.None);
+        services.AddImageDatabase();
+        services.AddSingleton<ISettingsRepository, SettingsRepository>();
+        services.AddSingleton<ISettingsService, SettingsService>();
+        services.AddSchick();
+        using var provider = services.BuildServiceProvider();
+        using var database = provider.GetRequiredService<LiteDatabase>();
+
+        var settingsService = provider.GetRequiredService<ISettingsService>();
         for (var i = 0; i < args.Length; i += 2)
         {
             var value = i + 1 < args.Length ? args[i + 1] : throw new ArgumentException($"{args[i]} needs a value.");
@@ -49,10 +70,6 @@ public static class TrayAppPart
             };
             result.Errors.ForEach(e => Console.Error.WriteLine($"{args[i]} {value}: {e.Message}"));
         }
-
-        host.StopAsync().GetAwaiter().GetResult();
-        host.Dispose();
-        return StartService();
     }
 
     private static IHost StartService()

@@ -40,7 +40,24 @@ public sealed class RunningService : IAsyncDisposable
         Http = new HttpClient { BaseAddress = new Uri(address) };
     }
 
-    public static RunningService Start(params string[] args) => new(TrayAppPart.Start(args));
+    private static int _started;
+
+    public static RunningService Start(params string[] args)
+    {
+        var service = new RunningService(TrayAppPart.Start(args));
+        // The device refresh at start runs on a thread of its own and reads the settings; it has
+        // to be done before a test stops the service and the database closes under it.
+        var started = Interlocked.Increment(ref _started);
+        Until(() => LogLines("Refreshing devices.") >= started && LogLines("Devices refreshed.") == LogLines("Refreshing devices.")).Wait();
+        return service;
+    }
+
+    private static int LogLines(string text) => Directory.GetFiles(Path.Combine(AppConstants.APP_DATA_FOLDER, "Logs"), "log*.txt")
+        .Sum(file =>
+        {
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd().Split('\n').Count(line => line.EndsWith(text));
+        });
 
     public T Get<T>() where T : notnull => Host.Services.GetRequiredService<T>();
 
