@@ -31,16 +31,7 @@ namespace NAPS2.Scan
 
     public class PageSize
     {
-        public static readonly PageSize Letter = new PageSize(8.5m, 11m);
-
-        public PageSize(decimal widthInches, decimal heightInches)
-        {
-            WidthInches = widthInches;
-            HeightInches = heightInches;
-        }
-
-        public decimal WidthInches { get; }
-        public decimal HeightInches { get; }
+        public static readonly PageSize Letter = new PageSize();
     }
 
     public class WiaOptions

@@ -97,13 +97,17 @@ public sealed class RunningService : IAsyncDisposable
 }
 
 /// <summary>
-/// What the hub pushes to one client method, in the order it arrives.
+/// What the hub pushes to one client method, or an event raises, in the order it arrives.
 /// </summary>
 public sealed class Received<T>
 {
     private readonly Channel<T> _channel = Channel.CreateUnbounded<T>();
 
-    public Received(HubConnection hub, string method) => hub.On<T>(method, item => _channel.Writer.TryWrite(item));
+    public Received(HubConnection hub, string method) : this(handler => hub.On(method, handler))
+    {
+    }
+
+    public Received(Action<Action<T>> subscribe) => subscribe(item => _channel.Writer.TryWrite(item));
 
     public async Task<T> Next(int seconds = 15) => await _channel.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(seconds));
 

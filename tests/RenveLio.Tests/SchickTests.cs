@@ -1,7 +1,6 @@
 extern alias Sirona;
 
 using System.Text.Json;
-using System.Threading.Channels;
 using DSIO.Api.Sdk.Client;
 using DSIO.Api.Sdk.Client.V1;
 using LiteDB;
@@ -43,8 +42,7 @@ public class SchickTests : IDisposable
         await using var sensor = SensorService.Start();
         await using var service = RunningService.Start("--schick", sensor.Url);
         await using var hub = await service.ConnectHubAsync();
-        var results = Channel.CreateUnbounded<ImageCaptureResult>();
-        hub.On<ImageCaptureResult>("OnImageResult", r => results.Writer.TryWrite(r));
+        var results = new Received<ImageCaptureResult>(hub, "OnImageResult");
 
         await hub.InvokeAsync<JsonElement>("StartCapturing", DriverType.Schick, "Schick 33", new CaptureInfo
             { FirstName = "Ann", LastName = "Lee", DateOfBirth = new DateTime(1980, 1, 2), MountLayout = "FMX", CaptureApp = CaptureApp.Portal });
@@ -52,7 +50,7 @@ public class SchickTests : IDisposable
         {
             using var exposure = Noise(width);
             sensor.Expose(exposure);
-            var result = await Next(results);
+            var result = await results.Next(20);
             Assert.Equal(("Schick 33", width), (result.DeviceName, result.Width));
             Assert.True(service.Get<IImageService>().GetImageById(result.Id).IsSuccess);
         }
@@ -111,8 +109,7 @@ public class SchickTests : IDisposable
         await using var sensor = SensorService.Start();
         await using var service = RunningService.Start("--schick", sensor.Url);
         var devices = service.Get<IDeviceService>();
-        var images = Channel.CreateUnbounded<Mat>();
-        devices.ImageCaptured += e => images.Writer.TryWrite(e.Image);
+        var images = new Received<Mat>(handler => devices.ImageCaptured += e => handler(e.Image));
         await devices.StartDeviceAsync(DriverType.Schick, "Schick 33");
 
         var settings = service.Get<ISettingsService>().GetSchickSettings();
@@ -122,7 +119,7 @@ public class SchickTests : IDisposable
             await service.Get<ISettingsService>().Save(settings);
             using var exposure = Noise(40);
             sensor.Expose(exposure);
-            using var image = await Next(images);
+            using var image = await images.Next(20);
             Assert.Equal(enabled, Cv2.Norm(image, exposure) > 0);
         }
     }
@@ -133,20 +130,16 @@ public class SchickTests : IDisposable
         var sensor = SensorService.Start();
         await using var service = RunningService.Start("--schick", sensor.Url);
         var devices = service.Get<IDeviceService>();
-        var statuses = Channel.CreateUnbounded<CaptureStatusEventArgs>();
-        devices.CaptureStatusChanged += s => statuses.Writer.TryWrite(s);
+        var statuses = new Received<CaptureStatusEventArgs>(handler => devices.CaptureStatusChanged += handler);
         await devices.StartDeviceAsync(DriverType.Schick, "Schick 33");
 
         CaptureStatusEventArgs status;
-        while ((status = await Next(statuses)).State != CaptureState.Capturing) { }
+        while ((status = await statuses.Next(20)).State != CaptureState.Capturing) { }
         await sensor.DisposeAsync();
-        while ((status = await Next(statuses)).State != CaptureState.Error) { }
+        while ((status = await statuses.Next(20)).State != CaptureState.Error) { }
         Assert.StartsWith("Connection to the Sirona Intraoral Sensor Service has been lost", status.Message);
-        Assert.Equal(CaptureState.Finished, (await Next(statuses)).State);
+        Assert.Equal(CaptureState.Finished, (await statuses.Next(20)).State);
     }
-
-    private static Task<T> Next<T>(Channel<T> channel) =>
-        channel.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(20));
 
     private static Mat Noise(int width)
     {
