@@ -65,6 +65,7 @@ namespace ValsaTra.ViewModels.Pages
         private ObservableCollection<ImageCaptureResult> _captureResults;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(CaptureColor))]
         private CaptureState? _currentCaptureState;
 
         [ObservableProperty]
