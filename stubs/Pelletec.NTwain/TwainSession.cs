@@ -107,6 +107,26 @@ public class TwainSession : IEnumerable<DataSource>
     }
 
     /// <summary>
+    /// Closes the data source manager. Fails while a source is open.
+    /// </summary>
+    public ReturnCode Close()
+    {
+        lock (Gate)
+        {
+            if (_state != TwainState.DsmOpened)
+            {
+                return ReturnCode.Failure;
+            }
+
+            _state = TwainState.DsmUnloaded;
+        }
+
+        Log?.Info("Closed the data source manager.");
+        RaiseStateChanged();
+        return ReturnCode.Success;
+    }
+
+    /// <summary>
     /// Opens the source of that name. Fails when no source is by that name, or when the session is
     /// not open or already has a source open.
     /// </summary>

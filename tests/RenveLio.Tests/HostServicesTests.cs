@@ -108,13 +108,13 @@ public class HostServicesTests
     }
 
     [Fact]
-    public async Task RetentionOutsideZeroToNinetyDaysIsRefused()
+    public async Task RetentionOutsideOneToNinetyDaysIsRefused()
     {
         await using var service = RunningService.Start();
         var settings = service.Get<ISettingsService>();
 
         Assert.True((await settings.Save(new GeneralSettings { ImageRetentionDays = 91 })).IsFailed);
-        Assert.True((await settings.Save(new GeneralSettings { ImageRetentionDays = -1 })).IsFailed);
+        Assert.True((await settings.Save(new GeneralSettings { ImageRetentionDays = 0 })).IsFailed);
         Assert.True((await settings.Save(new GeneralSettings { ImageRetentionDays = 90 })).IsSuccess);
         Assert.Equal(90, settings.GetGeneralSettings().ImageRetentionDays);
         await settings.Save(new GeneralSettings());

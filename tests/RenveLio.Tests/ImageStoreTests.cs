@@ -14,9 +14,9 @@ namespace RenveLio.Tests;
 public class ImageStoreTests
 {
     private static string Seed(RunningService service, string lastName, DateTime? at = null, int? patientId = null,
-        int? mountId = null, string firstName = "Grace", string layout = "Grid", bool uploaded = false, int width = 64)
+        int? mountId = null, string firstName = "Grace", string layout = "Grid", bool uploaded = false, int width = 64, Mat? image = null)
     {
-        Cv2.ImEncode(".png", TestImages.Gradient(width, width * 3 / 4, sixteenBit: false), out var png);
+        Cv2.ImEncode(".png", image ?? TestImages.Gradient(width, width * 3 / 4, sixteenBit: false), out var png);
         return service.Get<IImageRepository>().AddImage(new MemoryStream(png), new ImageMetadata
         {
             DateTime = at ?? DateTime.Now,
@@ -111,6 +111,20 @@ public class ImageStoreTests
         Assert.NotEqual(0, Cv2.Norm(grey, sharpened));
         using var gamma = await Get("gamma=2");
         Assert.NotEqual(0, Cv2.Norm(stored, gamma));
+    }
+
+    [Fact]
+    public async Task SharpeningLiftsEdges()
+    {
+        await using var service = RunningService.Start();
+        using var step = new Mat(200, 200, MatType.CV_8UC1, Scalar.All(60));
+        step.ColRange(100, 200).SetTo(Scalar.All(180));
+        var id = Seed(service, "Sharpened", image: step);
+
+        using var sharpened = Cv2.ImDecode(await service.Http.GetByteArrayAsync($"/images/{id}?sharpen=100"), ImreadModes.Unchanged);
+
+        sharpened.ColRange(100, 200).MinMaxLoc(out double _, out double peak);
+        Assert.True(peak > 230, $"The edge peaks at {peak}.");
     }
 
     [Fact]

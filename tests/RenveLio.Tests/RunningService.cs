@@ -52,7 +52,7 @@ public sealed class RunningService : IAsyncDisposable
         return service;
     }
 
-    private static int LogLines(string text) => Directory.GetFiles(Path.Combine(AppConstants.APP_DATA_FOLDER, "Logs"), "log*.txt")
+    public static int LogLines(string text) => Directory.GetFiles(Path.Combine(AppConstants.APP_DATA_FOLDER, "Logs"), "log*.txt")
         .Sum(file =>
         {
             using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));

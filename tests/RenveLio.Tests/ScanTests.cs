@@ -155,9 +155,12 @@ public class ScanTests
     {
         Directory.CreateDirectory(Path.Combine(RunningService.DataRoot, "WiaDevices", "Scanner L"));
         await using var service = RunningService.Start();
+        await using var hub = await service.ConnectHubAsync();
+        var patient = new CaptureInfo { FirstName = "Wia", LastName = "Scan", DateOfBirth = new DateTime(1990, 1, 1), MountLayout = "Grid", CaptureApp = CaptureApp.Portal };
 
-        var result = await service.Get<IDeviceService>().StartDeviceAsync(DriverType.Wia, "Scanner L");
+        await hub.InvokeAsync<JsonElement>("StartCapturing", DriverType.Wia, "Scanner L", patient);
 
-        Assert.Equal("Device Scanner L can only be used as a scanner.", Assert.Single(result.Errors).Message);
+        // The hub's session starts in the background; its failure is logged as one.
+        await RunningService.Until(() => RunningService.LogLines("failed to start: Device Scanner L can only be used as a scanner.") > 0);
     }
 }

@@ -22,6 +22,7 @@ namespace RenveLio.Integrations
         private NanoPixSettings? _nanoPixSettings;
         private Detector? _detector;
         private CancellationTokenSource? _cancellationTokenSource;
+        private Task? _pollingTask;
         private DeviceInfo? _deviceInfo;
 
         private const long INITIALIZE_SENSOR_TIMEOUT_SEC = 10;
@@ -120,7 +121,7 @@ namespace RenveLio.Integrations
 
                 // Polling runs unawaited until the token is cancelled by StopDeviceAsync. The
                 // continuation only logs completion.
-                _ = PollSensorState(deviceInfo, _detector, _cancellationTokenSource.Token).ContinueWith((t) =>
+                _pollingTask = PollSensorState(deviceInfo, _detector, _cancellationTokenSource.Token).ContinueWith((t) =>
                 {
                     _logger.Debug("NanoPixIntegration: Finished polling");
                 });
@@ -136,13 +137,14 @@ namespace RenveLio.Integrations
             }
         }
 
-        public Task<Result> StopDeviceAsync()
+        public async Task<Result> StopDeviceAsync()
         {
             try
             {
-                // Cancelling first ends the polling loop before the detector is disconnected and
-                // disposed.
+                // Cancelling first ends the polling loop, which is waited for before the detector
+                // is disconnected and disposed.
                 _cancellationTokenSource?.Cancel();
+                await (_pollingTask ?? Task.CompletedTask);
 
                 if (_detector != null)
                 {
@@ -164,12 +166,12 @@ namespace RenveLio.Integrations
                 _deviceInfo = null;
                 _logger.Information($"NanoPixIntegration => Sensor {name} has stopped capturing.");
 
-                return Task.FromResult(Result.Ok());
+                return Result.Ok();
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "NanoPixIntegration => Exception stopping NanoPix device");
-                return Task.FromResult(Result.Fail($"Error stopping device: {ex.Message}"));
+                return Result.Fail($"Error stopping device: {ex.Message}");
             }
         }
 
@@ -245,9 +247,10 @@ namespace RenveLio.Integrations
 
         private async Task<Detector?> InitializeSensor(string workingDir, CancellationToken cancellationToken)
         {
+            Detector? detector = null;
             try
             {
-                Detector detector = new();
+                detector = new();
 
                 int rc = detector.Create(workingDir, OnSdkCallback);
                 if (rc != 0)
@@ -277,7 +280,7 @@ namespace RenveLio.Integrations
                     }
 
                     // If cancellation happens during this delay, it throws TaskCanceledException.
-                    // The outer catch then disposes nothing, and the method returns null.
+                    // The outer catch then disposes the detector, and the method returns null.
                     await Task.Delay(200, cancellationToken);
                 }
 
@@ -305,6 +308,7 @@ namespace RenveLio.Integrations
             catch (Exception ex)
             {
                 _logger.Error(ex, $"NanoPixIntegration => Exception trying to initialize device");
+                detector?.Dispose();
                 return null;
             }
         }
@@ -321,17 +325,16 @@ namespace RenveLio.Integrations
 
             // Normalize (should be unnecessary now with flag)
             image.MinMaxLoc(out double min, out double max, out _, out _, imageMask);
-            // Min and max come only from masked (nonzero) pixels. When max does not exceed min, as
-            // with a flat or all-zero image, the full 16-bit range is used, so pixels with value
-            // max (or zero) map to about 0 before inversion.
-            var scale = max > min ? max : ushort.MaxValue;
+            // Min and max come only from masked (nonzero) pixels, and min to max is stretched over
+            // 0 to 255. When max does not exceed min, as with a flat or all-zero image, the full
+            // 16-bit range is used, so pixels with value max (or zero) map to about 0 before
+            // inversion.
+            var scale = max > min ? max - min : ushort.MaxValue;
             _logger.Information($"NanoPixIntegration => ProcessImage Min: {min}, Max: {max}, Scale: {scale}");
 
             // Subtracting min saturates at zero for the unmasked zero pixels. Example: min 1000,
-            // max 5000 gives 4000, which maps to 255*4000/5000 = 204.
-            image -= new Scalar(min); // Remove noice
-            // The scale divides by max, not by max minus min. Example: with min 1000 and max 5000,
-            // the brightest pixel maps to 204, not 255.
+            // max 5000 gives 4000, which maps to 255*4000/4000 = 255.
+            Cv2.Subtract(image, new Scalar(min), image); // Remove noice
             image.ConvertTo(image, MatType.CV_8UC1, 255.0 / scale, 0);
 
             // Invert
@@ -342,10 +345,10 @@ namespace RenveLio.Integrations
             }
             // Inverting makes high-signal pixels dark. Zero pixels become 255 here, which is why
             // the mask is applied afterwards.
-            image = image.LUT(lut);
+            Cv2.LUT(image, lut, image);
 
             // Apply threshold mask last (discard anyting beneath noise level)
-            image = image.BitwiseAnd(imageMask);
+            Cv2.BitwiseAnd(image, imageMask, image);
 
             ImageCaptured?.Invoke(this,
                 new ImageCapturedEventArgs(_deviceInfo, image));

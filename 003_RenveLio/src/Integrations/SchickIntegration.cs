@@ -304,18 +304,21 @@ public class SchickIntegration : IDeviceIntegration, IAsyncDisposable
 
             // The image is fetched off the subscription callback so a slow download or filter call
             // does not hold up later status pushes. Its failures are reported through
-            // CaptureStatusChanged, not thrown.
+            // CaptureStatusChanged, not thrown. Session and device are taken now, because a stop
+            // meanwhile clears the fields.
+            var session = _currentSession;
+            var device = _selectedDevice;
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    var image = await LoadImageAsync(_currentSession.SessionId, status.LastImageId);
-                    ImageCaptured?.Invoke(this, new ImageCapturedEventArgs(_selectedDevice, image));
+                    var image = await LoadImageAsync(session.SessionId, status.LastImageId);
+                    ImageCaptured?.Invoke(this, new ImageCapturedEventArgs(device, image));
 
                     // The service may already have reached Finished while the image was loading.
                     // That push was skipped because _disableAutoAcquire was set, so acquisition is
                     // re-enabled here instead.
-                    var newStatus = await _modalityClient.GetAcquisitionStatus(_currentSession.SessionId);
+                    var newStatus = await _modalityClient.GetAcquisitionStatus(session.SessionId);
                     if (newStatus is { State: AcquisitionStatus.AcquisitionState.Finished })
                     {
                         _ = Capture().ContinueWith(task =>
@@ -331,7 +334,7 @@ public class SchickIntegration : IDeviceIntegration, IAsyncDisposable
                 catch (Exception e)
                 {
                     CaptureStatusChanged?.Invoke(this,
-                        new CaptureStatusEventArgs(DriverType, _selectedDevice.Name, CaptureState.Error,
+                        new CaptureStatusEventArgs(DriverType, device.Name, CaptureState.Error,
                             "An error occurred while retrieving the newly captured image. Please try again."));
                     _logger.Error(e, "Failed to get image media");
                 }
@@ -521,7 +524,10 @@ public class SchickIntegration : IDeviceIntegration, IAsyncDisposable
 
         // ImreadModes.Unchanged keeps the source bit depth and channels, so 16-bit sensor data is
         // not reduced to 8 bits.
-        return Mat.FromStream(stream, ImreadModes.Unchanged);
+        using (stream)
+        {
+            return Mat.FromStream(stream, ImreadModes.Unchanged);
+        }
     }
 
 

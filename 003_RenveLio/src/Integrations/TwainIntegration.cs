@@ -94,8 +94,8 @@ namespace RenveLio.Integrations
                 // Ok.
                 _devices.AddRange(from d in _session
                                   where !d.Name.StartsWith("WIA")
-                                  where isNanoPixEnabled == false || !d.Name.StartsWith("Eighteeth NanoPix")
-                                  where isSchickEnabled == false || !d.Name.StartsWith("CDR Intra-oral X-Ray Acquisition")
+                                  where isNanoPixEnabled != true || !d.Name.StartsWith("Eighteeth NanoPix")
+                                  where isSchickEnabled != true || !d.Name.StartsWith("CDR Intra-oral X-Ray Acquisition")
                                   select new DeviceInfo()
                                   {
                                       Name = d.Name,
@@ -123,6 +123,13 @@ namespace RenveLio.Integrations
                 return selectResult;
             }
 
+            // Taken off first, so a second start for the already selected device does not attach
+            // the handlers twice.
+            _session.TransferReady -= Session_TransferReady;
+            _session.DataTransferred -= Session_DataTransferred;
+            _session.SourceDisabled -= Session_SourceDisabled;
+            _session.StateChanged -= Session_StateChanged;
+            _session.TransferError -= Session_TransferError;
             _session.TransferReady += Session_TransferReady;
             _session.DataTransferred += Session_DataTransferred;
             _session.SourceDisabled += Session_SourceDisabled;
@@ -253,7 +260,18 @@ namespace RenveLio.Integrations
             }
 
             void SourceDisabledHandler(object? sender, EventArgs e) => tcs.TrySetResult(true);
-            void TransferErrorHandler(object? sender, TransferErrorEventArgs e) => tcs.TrySetException(e.Exception);
+            void TransferErrorHandler(object? sender, TransferErrorEventArgs e)
+            {
+                // An error without an exception carries only its return code. A sequence error
+                // after a failure marks the end of the pages, as Session_TransferError reads it.
+                if (e.Exception == null && e.ReturnCode == ReturnCode.Failure && e.SourceStatus.ConditionCode == ConditionCode.SeqError)
+                {
+                    tcs.TrySetResult(true);
+                    return;
+                }
+
+                tcs.TrySetException(e.Exception ?? new Exception($"Twain transfer error. ReturnCode: {e.ReturnCode}"));
+            }
             void TransferCanceledHandler(object? sender, TransferCanceledEventArgs e)
             {
                 // Asks the session to stop the remaining transfers once the user cancels.
@@ -664,6 +682,13 @@ namespace RenveLio.Integrations
                 }
             }
 
+            // An image that cannot be decoded comes back as an empty Mat, not null.
+            if (bitmap?.Empty() == true)
+            {
+                bitmap.Dispose();
+                bitmap = null;
+            }
+
             if (bitmap == null)
             {
                 _logger.Warning("Failed to get bitmap from Twain device.\nHas NativeData: {nativeData}, FileDataPath: {fileDataPath}, Has MemoryStream: {memoryStream}, Format: {imageFormat}",
@@ -731,7 +756,7 @@ namespace RenveLio.Integrations
             {
                 // OpenCV stores channels in BGR order. Any RGB type that is not 3 samples is
                 // treated as 4, which only (32, 4) and (16, 4) can reach here.
-                bitmap = bitmap.CvtColor(samplesPerPixel == 3 ? ColorConversionCodes.RGB2BGR : ColorConversionCodes.RGBA2BGRA);
+                Cv2.CvtColor(bitmap, bitmap, samplesPerPixel == 3 ? ColorConversionCodes.RGB2BGR : ColorConversionCodes.RGBA2BGRA);
             }
 
             return bitmap;
@@ -748,6 +773,8 @@ namespace RenveLio.Integrations
             try
             {
                 await StopDeviceAsync();
+                // Closes the data source manager that the constructor opened.
+                _session?.Close();
             }
             catch (Exception ex)
             {

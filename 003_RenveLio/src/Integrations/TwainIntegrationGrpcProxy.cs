@@ -259,6 +259,9 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
 
     private async Task StartTwainHostAsync()
     {
+        CancellationToken cancellationToken;
+        TwainService.TwainServiceClient client;
+        Health.HealthClient healthClient;
         await _twainHostSemaphore.WaitAsync();
         try
         {
@@ -308,30 +311,30 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
                 throw new Exception("Failed to start TwainHost process.");
             }
             _twainHostProcess = process;
+            // Set with the process inside the semaphore, so a concurrent stop cancels this start's
+            // token; the calls below use the local copies, which a stop does not clear.
+            _cancellationTokenSource = new CancellationTokenSource();
+            cancellationToken = _cancellationTokenSource.Token;
+            client = _client = new TwainService.TwainServiceClient(_channel);
+            healthClient = _healthClient = new Health.HealthClient(_channel);
         }
         finally
         {
             _twainHostSemaphore.Release();
         }
 
-        // These fields are set outside the semaphore, so a concurrent stop can clear them while
-        // this method is still waiting on the health check.
-        _cancellationTokenSource = new CancellationTokenSource();
-        _client = new TwainService.TwainServiceClient(_channel);
-        _healthClient = new Health.HealthClient(_channel);
-        var cancellationToken = _cancellationTokenSource.Token;
         // waitForReady makes the health check wait for the pipe to come up instead of failing at
         // once; only a healthy host gets the capture and health streams.
-        var hostStatus = await WaitForHostStatus(_healthClient, cancellationToken);
+        var hostStatus = await WaitForHostStatus(healthClient, cancellationToken);
         if (hostStatus)
         {
             // Fire-and-forget tasks
-            _ = StartCaptureStreamAsync(_client, cancellationToken).ContinueWith(task =>
+            _ = StartCaptureStreamAsync(client, cancellationToken).ContinueWith(task =>
             {
                 _logger.Error(task.Exception, "Exception observed while streaming capture responses");
             }, TaskContinuationOptions.OnlyOnFaulted);
 
-            _ = PollHealthStatus(_healthClient, cancellationToken).ContinueWith(task =>
+            _ = PollHealthStatus(healthClient, cancellationToken).ContinueWith(task =>
             {
                 _logger.Error(task.Exception, "Exception observed while polling health status");
             }, TaskContinuationOptions.OnlyOnFaulted);
@@ -346,7 +349,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
             if (_twainHostProcess != null)
             {
                 _logger.Information("Stopping TwainHost...");
-                var twainProcess = _twainHostProcess;
+                using var twainProcess = _twainHostProcess;
                 twainProcess.CancelErrorRead();
                 twainProcess.CancelOutputRead();
                 _twainHostProcess = null;
@@ -380,6 +383,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
                 {    
                     // Ignore
                 }
+                p.Dispose();
             }
 
             _twainHostSemaphore.Release();

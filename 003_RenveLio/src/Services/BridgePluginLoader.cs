@@ -89,10 +89,14 @@ public class BridgePluginLoader : IBridgePluginLoader
     private async Task LoadPluginsIfNeededAsync()
     {
         // An empty plugin list means "not loaded yet", so when no plugin loads, every later call
-        // scans the folder again.
-        if (_plugins.Count > 0)
+        // scans the folder again. The check takes the lock, so a caller waits for a load in
+        // progress instead of reading the list while it is filled.
+        lock (_loadPluginsLock)
         {
-            return; // already loaded
+            if (_plugins.Count > 0)
+            {
+                return; // already loaded
+            }
         }
 
         // The scan runs on a pool thread because loading assemblies is blocking work and the lock

@@ -51,12 +51,19 @@ public class DeviceService : IDeviceService
         _logger.Information("Refreshing devices.");
         // Refresh runs on a background thread and the method returns Ok at once, so callers are
         // not told when refresh ends or whether it failed. Exceptions in this async void body are
-        // not observed by the caller.
+        // not observed by the caller, so they are logged here.
         var refreshThread = new Thread(async void () =>
         {
-            var tasks = _imageDevices.Select(device => device.RefreshDevicesAsync());
-            await Task.WhenAll(tasks);
-            _logger.Information("Devices refreshed.");
+            try
+            {
+                var tasks = _imageDevices.Select(device => device.RefreshDevicesAsync());
+                await Task.WhenAll(tasks);
+                _logger.Information("Devices refreshed.");
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Failed to refresh devices.");
+            }
         })
         {
             IsBackground = true

@@ -340,8 +340,9 @@ namespace RenveLio.Services
                             // This is bad! As the noise will be enhanced. We want to ensure that the non-enhancing
                             // regions remain blurred and smoothed out. 
 
-                            // Mix in the enhanced edges
-                            Cv2.BlendLinear(denoisedImg, dst, nonSharpeningMask, mask, dst);
+                            // Mix in the enhanced edges: edges weigh the sharpened image, non-edges
+                            // the unsharpened one.
+                            Cv2.BlendLinear(denoisedImg, dst, mask, nonSharpeningMask, dst);
                         }
                     }
                 }

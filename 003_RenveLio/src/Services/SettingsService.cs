@@ -46,12 +46,12 @@ public class SettingsService(
 
   public Task<Result> Save(GeneralSettings generalSettings)
   {
-    // Only the values above 90 and below 0 are rejected, so a value of 0 is accepted.
+    // Retention runs from 1 to 90 days.
     switch (generalSettings.ImageRetentionDays)
     {
       case > 90:
         return Task.FromResult(Result.Fail("Image retention is limited to 90 days."));
-      case < 0:
+      case < 1:
         return Task.FromResult(Result.Fail("Image retention must be set to at least 1 day."));
     }
 

@@ -65,12 +65,10 @@ public class EnumMemberTypeConverter : EnumConverter
                     var fi = EnumType.GetField(name);
                     if (fi != null)
                     {
-                        // Single() throws when a member has no EnumMember attribute, and the catch
-                        // turns that into a FormatException, so every member of the enum needs
-                        // exactly one.
-                        var att = (EnumMemberAttribute)fi.GetCustomAttributes(typeof(EnumMemberAttribute), true).Single();
+                        // A member without an EnumMember attribute is matched by its name.
+                        var att = (EnumMemberAttribute?)fi.GetCustomAttributes(typeof(EnumMemberAttribute), true).SingleOrDefault();
                         // Matching ignores case, so "abc" and "ABC" select the same member.
-                        if (s.Equals(att.Value, StringComparison.OrdinalIgnoreCase))
+                        if (s.Equals(att?.Value ?? name, StringComparison.OrdinalIgnoreCase))
                         {
                             return Enum.Parse(EnumType, name, true); // ignore case
                         }

@@ -42,7 +42,7 @@ namespace RenveLio.Hubs.Imaging
         {
             // Linked so the scan stops when the client connection drops; SignalR hands a hub
             // method no token of the caller's.
-            var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(Context.ConnectionAborted);
+            using var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(Context.ConnectionAborted);
             var result = await _deviceService.AcquireImageAsync(driverType, deviceName, config, tokenSource.Token);
 
             if (result.IsFailed)
