@@ -6,7 +6,7 @@ namespace Pelletec.Integration.NanoPix
     public class MemLock : IDisposable
     {
         private GCHandle IndicesHandle;
-        public nint TargetAddr => IndicesHandle.Target == null ? IntPtr.Zero : (IntPtr)IndicesHandle.Target;
+        public nint TargetAddr => IndicesHandle.Target == null ? IntPtr.Zero : IndicesHandle.AddrOfPinnedObject();
         public MemLock(object obj)
         {
             // Pinned so native code can keep the address until Dispose; objects that are not
