@@ -38,6 +38,8 @@ public partial class NanoPixSettingsViewModel : ObservableObject
     private bool _optimizeContrast;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(DeleteSensorFolderCommand))]
+    [NotifyCanExecuteChangedFor(nameof(RenameSensorCommand))]
     private string _selectedSensorFolder;
 
 
@@ -291,7 +293,7 @@ public partial class NanoPixSettingsViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                _logger.Error("Exception", ex);
+                _logger.Error(ex, $"NanoPixSettingsViewModel => Exception copying file {fi.FullName}");
             }
 
         }

@@ -60,7 +60,8 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
             var updateType = UpdateType.None;
             var foundVersion = newVersion;
 
-            var foundUpdates = _updateInfo?.DeltasToTarget.ToArray();
+            // A feed without deltas for the running version still offers its full release.
+            var foundUpdates = _updateInfo?.DeltasToTarget.DefaultIfEmpty(_updateInfo.TargetFullRelease).ToArray();
             if (foundUpdates != null && foundUpdates.Length > 0)
             {
                 _logger.Information("Found {updateCount} updates.", foundUpdates.Length);
@@ -69,8 +70,8 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
                     _logger.Information("Found update {version}", update.Version);
                 }
 
-                // The last delta is taken as the target version, and only it is compared against
-                // the running version.
+                // The last delta, or the full release, is taken as the target version, and only it
+                // is compared against the running version.
                 var lastUpdate = foundUpdates.Last();
                 // Major is compared first, so 2.0.0 over 1.9.5 is Mandatory even though its minor is
                 // lower; the minor check only runs when the major is not greater.
@@ -105,6 +106,8 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
         catch (Exception ex)
         {
             _logger.Error(ex, "An error occurred while checking for updates.");
+            // Update info from an earlier check is not kept past a failed one.
+            _updateInfo = null;
 
             if (displayFlags.HasFlag(UpdateNotificationFlags.Error))
             {
@@ -127,7 +130,7 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
         {
             // Re-enters on the UI dispatcher, because the progress window and UpdateProgress
             // bindings must be created and changed on that thread.
-            await Application.Current.Dispatcher.InvokeAsync(() => UpdateApplication()).Task;
+            await Application.Current.Dispatcher.InvokeAsync(() => UpdateApplication()).Task.Unwrap();
             return;
         }
 
