@@ -51,7 +51,6 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
     private readonly SemaphoreSlim _twainHostSemaphore = new(1, 1);
 
     private TwainService.TwainServiceClient _client;
-    private Health.HealthClient _healthClient;
     private Process _twainHostProcess;
     private readonly IWindowHandleService _windowHandleService;
     private readonly ISettingsService _settingsService;
@@ -316,7 +315,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
             _cancellationTokenSource = new CancellationTokenSource();
             cancellationToken = _cancellationTokenSource.Token;
             client = _client = new TwainService.TwainServiceClient(_channel);
-            healthClient = _healthClient = new Health.HealthClient(_channel);
+            healthClient = new Health.HealthClient(_channel);
         }
         finally
         {
@@ -357,7 +356,6 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
                 _cancellationTokenSource = null;
                 // The channel is kept: the next start's clients reconnect through it to the new host.
                 _client = null;
-                _healthClient = null;
                 // The exit wait is started before Kill so the exit is observed even if the process
                 // ends between the two calls.
                 var processExitedWaitTask = twainProcess.WaitForExitAsync();
