@@ -1,4 +1,4 @@
-// Stand-in for the tray app (001_ValsaTra), which needs WPF: starts the imaging service as
+// Stand-in for the tray app (ValsaTra), which needs WPF: starts the imaging service as
 // App.OnStartup does, with plain stand-ins for the services the tray app registers, and saves
 // integration settings from the command line as the tray app's settings pages do.
 using Microsoft.AspNetCore.Hosting.Server;
