@@ -5,23 +5,23 @@ namespace Pelletec.Integration.NanoPix
 {
     public class MemLock : IDisposable
     {
-        private GCHandle IndicesHandle;
-        public nint TargetAddr => IndicesHandle.Target == null ? IntPtr.Zero : IndicesHandle.AddrOfPinnedObject();
+        private GCHandle _handle;
+        public nint TargetAddr => _handle.Target == null ? IntPtr.Zero : _handle.AddrOfPinnedObject();
         public MemLock(object obj)
         {
             // Pinned so native code can keep the address until Dispose; objects that are not
             // blittable throw here.
-            IndicesHandle = GCHandle.Alloc(obj, GCHandleType.Pinned);
+            _handle = GCHandle.Alloc(obj, GCHandleType.Pinned);
         }
 
         public nint Addr()
         {
-            return IndicesHandle.AddrOfPinnedObject();
+            return _handle.AddrOfPinnedObject();
         }
 
         public void Dispose()
         {
-            IndicesHandle.Free();
+            _handle.Free();
         }
     }
 }

@@ -16,15 +16,15 @@ namespace Pelletec.Integration.NanoPix
             var sourcePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if (!string.IsNullOrEmpty(sourcePath))
             {
-                string patch = Path.Combine(sourcePath, "nanopix");
+                string nanoPixPath = Path.Combine(sourcePath, "nanopix");
                 var path = Environment.GetEnvironmentVariable("PATH");
                 // Exact string match only, so the same folder spelled with other case or a
                 // trailing slash is added again.
-                if (path == null || !path.Split(";").Contains(patch))
+                if (path == null || !path.Split(";").Contains(nanoPixPath))
                 {
                     // Affects only this process; appended last, so folders already on PATH are
                     // searched first.
-                    Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";" + patch);
+                    Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";" + nanoPixPath);
                 }
             }
         }
