@@ -105,8 +105,7 @@ namespace RenveLio.Integrations
                 var workingDir = deviceInfo.DeviceId;
                 if (string.IsNullOrEmpty(workingDir))
                 {
-                    var msg = $"NanoPixIntegration => Missing Device ID, cannot use device {deviceInfo.Name}";
-                    _logger.Error(msg);
+                    _logger.Error($"NanoPixIntegration => Missing Device ID, cannot use device {deviceInfo.Name}");
                     return Result.Fail($"Failed to locate working directory for device {deviceInfo.Name}");
                 }
 
@@ -197,10 +196,10 @@ namespace RenveLio.Integrations
             }
         }
 
-        private void SettingsService_SettingsChanged(object? sender, DriverType? driveType)
+        private void SettingsService_SettingsChanged(object? sender, DriverType? driverType)
         {
             // Only changes for this driver's settings trigger a reload.
-            if (driveType != DriverType)
+            if (driverType != DriverType)
             {
                 return;
             }
@@ -293,9 +292,9 @@ namespace RenveLio.Integrations
                     return null;
                 }
 
-                const int COREECTION_OPTION = 1441792;
+                const int CORRECTION_OPTION = 1441792;
 
-                rc = detector.SyncInvoke((int)Detector.Commands.CMD_SET_CORRECT_OPTIONS, COREECTION_OPTION, 2000);
+                rc = detector.SyncInvoke((int)Detector.Commands.CMD_SET_CORRECT_OPTIONS, CORRECTION_OPTION, 2000);
                 if (rc != 0)
                 {
                     _logger.Error($"NanoPixIntegration => Error setting correction options: {rc}");
@@ -445,8 +444,6 @@ namespace RenveLio.Integrations
             }
 
             _logger.Information("NanoPixIntegration => Stopped polling for state.");
-
-            return;
         }
 
         #endregion // Private methods

@@ -93,9 +93,9 @@ public class SchickIntegration : IDeviceIntegration, IAsyncDisposable
     /// <summary>
     /// Changes for other drivers are ignored.
     /// </summary>
-    private void SettingsService_SettingsChanged(object? sender, DriverType? driveType)
+    private void SettingsService_SettingsChanged(object? sender, DriverType? driverType)
     {
-        if (driveType != DriverType)
+        if (driverType != DriverType)
         {
             return;
         }
@@ -492,27 +492,24 @@ public class SchickIntegration : IDeviceIntegration, IAsyncDisposable
             {
                 _logger.Information("Fetching filtered image for sensor family {family}", _sensorFamily);
 
-                var client = _filtersClient;
                 var filteredImageResourceId = await CreateFilteredImageResource(sessionId, imageId);
-                stream = await client.SupremeFilter(filteredImageResourceId, _schickSettings.SupremeFilterSettings);
+                stream = await _filtersClient.SupremeFilter(filteredImageResourceId, _schickSettings.SupremeFilterSettings);
                 break;
             }
             case "Velocity" when _schickSettings?.AEFilterEnabled is true:
             {
                 _logger.Information("Fetching filtered image for sensor family {family}", _sensorFamily);
 
-                var client = _filtersClient;
                 var filteredImageResourceId = await CreateFilteredImageResource(sessionId, imageId);
-                stream = await client.AeFilter(filteredImageResourceId, _schickSettings.AEFilterSettings);
+                stream = await _filtersClient.AeFilter(filteredImageResourceId, _schickSettings.AEFilterSettings);
                 break;
             }
             case "Select" when _schickSettings?.SelectFilterEnabled is true:
             {
                 _logger.Information("Fetching filtered image for sensor family {family}", _sensorFamily);
 
-                var client = _filtersClient;
                 var filteredImageResourceId = await CreateFilteredImageResource(sessionId, imageId);
-                stream = await client.SelectFilter(filteredImageResourceId, _schickSettings.SelectFilterSettings);
+                stream = await _filtersClient.SelectFilter(filteredImageResourceId, _schickSettings.SelectFilterSettings);
                 break;
             }
             default:

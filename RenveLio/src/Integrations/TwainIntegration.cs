@@ -284,8 +284,6 @@ namespace RenveLio.Integrations
             _session.TransferError += TransferErrorHandler;
             _session.TransferCanceled += TransferCanceledHandler;
 
-            var cap = _session.CurrentSource.Capabilities;
-
             Result<IEnumerable<string>> result;
             try
             {

@@ -370,7 +370,7 @@ public class TwainIntegrationGrpcProxy : TwainIntegration
         finally
         {
             // Release TWAIN devices from this or previous run.
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName("TwainHost"))
+            foreach (var p in Process.GetProcessesByName("TwainHost"))
             {
                 try
                 {

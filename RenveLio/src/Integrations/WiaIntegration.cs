@@ -85,7 +85,7 @@ namespace RenveLio.Integrations
         {
             // Matches on DeviceId, not Name, so two devices with the same display name stay
             // distinct.
-            var captureDevice = _scanDevices.Where(_scanDevices => _scanDevices.ID == deviceInfo.DeviceId)
+            var captureDevice = _scanDevices.Where(scanDevice => scanDevice.ID == deviceInfo.DeviceId)
                 .FirstOrDefault();
             if (captureDevice == null)
             {
