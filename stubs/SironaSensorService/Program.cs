@@ -63,7 +63,7 @@ modality.MapPost("/sessions", (AcquisitionSessionInfo info, SensorState state) =
     {
         CreateSessionResult.Created => Results.Created($"sessions/{session!.SessionId}", session),
         CreateSessionResult.UnknownDevice => UnknownDevice(info.DeviceId),
-        _ => Results.Text($"Device {info.DeviceId} is busy with another session.", statusCode: 409)
+        _ => Results.Text($"Device {info.DeviceId} is busy with another session.", statusCode: StatusCodes.Status409Conflict)
     };
 });
 
@@ -79,14 +79,14 @@ modality.MapGet("/sessions/{sessionId}/status", (string sessionId, SensorState s
 modality.MapGet("/sessions/{sessionId}/images/{imageId}/media", (string sessionId, string imageId, SensorState state) =>
     state.GetImage(sessionId, imageId) is { } image
         ? Results.Bytes(image.Bytes, image.ContentType)
-        : Results.Text($"No image {imageId} in session {sessionId}.", statusCode: 404));
+        : Results.Text($"No image {imageId} in session {sessionId}.", statusCode: StatusCodes.Status404NotFound));
 
 var filters = app.MapGroup(SchickFiltersClient.FILTERS_PATH.TrimEnd('/'));
 
 filters.MapPost("/images", (ModalitySession source, SensorState state) =>
     state.CreateResource(source) is { } resource
         ? Results.Created($"images/{resource.Id}", resource)
-        : Results.Text($"No image {source.ImageId} in session {source.SessionId}.", statusCode: 404));
+        : Results.Text($"No image {source.ImageId} in session {source.SessionId}.", statusCode: StatusCodes.Status404NotFound));
 
 // Task (Standard) names vendor processing the stand-in does not know: only Sharpness is applied.
 filters.MapPost("/images/{id}/supreme", (string id, SupremeFilterParameters parameters, SensorState state) =>
@@ -106,7 +106,7 @@ static IResult Filter(SensorState state, string resourceId, Func<StoredImage, St
 {
     if (state.GetResource(resourceId) is not { } image)
     {
-        return Results.Text($"No image resource {resourceId}.", statusCode: 404);
+        return Results.Text($"No image resource {resourceId}.", statusCode: StatusCodes.Status404NotFound);
     }
 
     try
@@ -116,17 +116,17 @@ static IResult Filter(SensorState state, string resourceId, Func<StoredImage, St
     }
     catch (ArgumentOutOfRangeException e)
     {
-        return Results.Text(e.Message, statusCode: 400);
+        return Results.Text(e.Message, statusCode: StatusCodes.Status400BadRequest);
     }
     catch (Exception e) when (e is InvalidDataException or OpenCvSharp.OpenCVException)
     {
-        return Results.Text(e.Message, statusCode: 422);
+        return Results.Text(e.Message, statusCode: StatusCodes.Status422UnprocessableEntity);
     }
 }
 
-static IResult UnknownDevice(string deviceId) => Results.Text($"No device {deviceId}.", statusCode: 404);
+static IResult UnknownDevice(string deviceId) => Results.Text($"No device {deviceId}.", statusCode: StatusCodes.Status404NotFound);
 
-static IResult UnknownSession(string sessionId) => Results.Text($"No session {sessionId}.", statusCode: 404);
+static IResult UnknownSession(string sessionId) => Results.Text($"No session {sessionId}.", statusCode: StatusCodes.Status404NotFound);
 
 // Relative exposure folders are taken from the devices file's folder; missing ones are created.
 static List<DeviceConfig> LoadDevices(string path)

@@ -46,8 +46,7 @@ public class CaptureSession : ICaptureSession, IAsyncDisposable
 
         if (addImageResult.IsSuccess)
         {
-            var captureResult = addImageResult.Value;
-            _logger.Information("Invoking callback for captured image with id: " + captureResult.Id);
+            _logger.Information("Invoking callback for captured image with id: " + addImageResult.Value.Id);
 
             _captureHandler(addImageResult.Value);
         }

@@ -78,7 +78,7 @@ public class BridgeController : Controller
             var isAvailable = await plugin.IsAvailableAsync();
             if (!isAvailable)
             {
-                return StatusCode(503, new { error = $"Bridge plugin is not available", service = plugin.Name });
+                return StatusCode(StatusCodes.Status503ServiceUnavailable, new { error = "Bridge plugin is not available", service = plugin.Name });
             }
 
             var patientInfo = launchPluginRequest.PatientInfo;
@@ -91,7 +91,7 @@ public class BridgeController : Controller
 
             if (!result)
             {
-                return StatusCode(500, new { error = $"Bridge plugin failed to handle the request", service = plugin.Name });
+                return StatusCode(StatusCodes.Status500InternalServerError, new { error = "Bridge plugin failed to handle the request", service = plugin.Name });
             }
 
             return Ok(new { message = $"Patient info processed successfully", service = plugin.Name });
@@ -99,7 +99,7 @@ public class BridgeController : Controller
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing patient info for plugin {PluginId}", pluginId);
-            return StatusCode(500, new { error = "Error processing patient info", details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { error = "Error processing patient info", details = ex.Message });
         }
     }
 }

@@ -25,27 +25,26 @@ public class ImagesController : Controller
     [HttpGet("{id}")]
     public IActionResult GetImageById(string id, [FromQuery] ImageAdjustmentParams settings)
     {
-        var (_, isFailed, metadata, errros) = _imageService.GetImageById(id);
+        var (_, isFailed, image, errors) = _imageService.GetImageById(id);
         if (isFailed)
-            return NotFound(errros);
+            return NotFound(errors);
 
         // Adjust image with provided parameters in settings
-        var adjustedImageFile = _imageService.AdjustImage(metadata.Item1, metadata.Item2, settings);
+        var adjustedImageFile = _imageService.AdjustImage(image.Content, image.Metadata, settings);
 
         // The source stream is released once the adjusted copy exists; the adjusted file is
         // returned instead.
-        metadata.Item1.Dispose();
+        image.Content.Dispose();
 
-        return File(adjustedImageFile, metadata.Item2.MimeType);
+        return File(adjustedImageFile, image.Metadata.MimeType);
     }
 
     [HttpGet]
     public SuccessResponse<List<CaptureSessionSearchResult>> Search([FromQuery] CaptureSessionCriteria criteria)
     {
-        var response = new SuccessResponse<List<CaptureSessionSearchResult>>(
+        return new SuccessResponse<List<CaptureSessionSearchResult>>(
             _imageService.Search(criteria).ToList()
         );
-        return response;
     }
 
     /// <summary>
@@ -55,9 +54,9 @@ public class ImagesController : Controller
     [HttpGet("buffer")]
     public IActionResult GetImageFromBuffer([FromQuery] BufferOutputType bufferOutputType = BufferOutputType.JPEG, [FromQuery] int imageIndex = 0)
     {
-        var (_, isFailed, imageStream, errros) = _imageService.GetImageFromBuffer(imageIndex, bufferOutputType);
+        var (_, isFailed, imageStream, errors) = _imageService.GetImageFromBuffer(imageIndex, bufferOutputType);
         if (isFailed)
-            return NotFound(errros);
+            return NotFound(errors);
 
         var contentType = bufferOutputType == BufferOutputType.JPEG ? "image/jpeg" : "application/pdf";
         return File(imageStream, contentType);

@@ -112,8 +112,7 @@ public class DeviceService : IDeviceService
         // forwarded; the selection stays even if start fails.
         _selectedDeviceIntegration = deviceIntegration;
 
-        var startDeviceResult = await deviceIntegration.StartDeviceAsync(deviceInfo);
-        return startDeviceResult;
+        return await deviceIntegration.StartDeviceAsync(deviceInfo);
     }
 
     public async Task<Result> StopDeviceAsync()
@@ -179,7 +178,6 @@ public class DeviceService : IDeviceService
                                                     "Please wait until it finishes, or close out any open device UI and try again.");
         }
 
-        var acquireImageResult = await scanner.AcquireImageAsync(deviceInfo, config, cancellationToken);
-        return acquireImageResult;
+        return await scanner.AcquireImageAsync(deviceInfo, config, cancellationToken);
     }
 }

@@ -9,7 +9,7 @@ namespace RenveLio.Services;
 
 public interface IImageService
 {
-    Result<(Stream, ImageMetadata)> GetImageById(string id);
+    Result<(Stream Content, ImageMetadata Metadata)> GetImageById(string id);
     /// <summary>
     /// Returns a new stream with the adjustments applied to the given image.
     /// </summary>

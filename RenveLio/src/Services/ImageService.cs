@@ -72,7 +72,7 @@ namespace RenveLio.Services
         }
 
         /// <inheritdoc/>
-        public Result<(Stream, ImageMetadata)> GetImageById(string id)
+        public Result<(Stream Content, ImageMetadata Metadata)> GetImageById(string id)
         {
             return _imageRepository.GetImageById(id);
         }
@@ -89,8 +89,8 @@ namespace RenveLio.Services
             {
                 return result.ToResult();
             }
-            result.Value.Item2.Uploaded = true;
-            return _imageRepository.UpdateMetadata(id, result.Value.Item2);
+            result.Value.Metadata.Uploaded = true;
+            return _imageRepository.UpdateMetadata(id, result.Value.Metadata);
         }
 
         public Stream AdjustImage(Stream stream, ImageMetadata imageMetadata, ImageAdjustmentParams settings)
@@ -106,7 +106,7 @@ namespace RenveLio.Services
                 // The resize happens only when both width and height are given and both differ
                 // from the current size; matching either dimension skips it.
                 if (settings.Width.HasValue && settings.Height.HasValue && settings.Width.Value != image.Width && settings.Height != image.Height)
-                    Cv2.Resize(image, image, new OpenCvSharp.Size(settings.Width.Value, (double)settings.Height.Value), 0, 0, InterpolationFlags.Linear);
+                    Cv2.Resize(image, image, new OpenCvSharp.Size(settings.Width.Value, settings.Height.Value), 0, 0, InterpolationFlags.Linear);
             }
             // Scale is a percentage applied after any explicit resize, e.g. 50 turns 800x600 into
             // 400x300.
@@ -281,7 +281,7 @@ namespace RenveLio.Services
                 
                 // Convert kernel for any image size
                 // https://stackoverflow.com/questions/55848508/calculate-kernel-for-gaussian-bilateral-filter-in-variable-image-size-in-c-qt
-                var kernelSizeScaleFactor = Math.Sqrt(((double)src.Cols * (double)src.Rows) / 2593728d);
+                var kernelSizeScaleFactor = Math.Sqrt((double)src.Cols * src.Rows / 2593728d);
 
                 // Without denoising this aliases srcBig, which is why it is disposed only when a
                 // new Mat was allocated.
@@ -317,24 +317,23 @@ namespace RenveLio.Services
                     // The weight of unsharpened and sharpened images determines the amount of sharpening
                     // Larger sharpening shouldn't go above (1.0 + sharpen)
                     // https://docs.opencv.org/3.4/d2/de8/group__core__array.html#ga208cea034425db07e82e95aaeb21791b
-                    var sharpen = floatSharpen;
                     // Unsharp mask: original*(1+s) minus blurred*s.
-                    Cv2.AddWeighted(denoisedImg, 1.0 + sharpen,
-                        gaussBlurred, -sharpen,
+                    Cv2.AddWeighted(denoisedImg, 1.0 + floatSharpen,
+                        gaussBlurred, -floatSharpen,
                         0,
                         dst,
                         MatType.CV_32F);
 
                     // Enhance edges and smooth noise in non-edge regions
-                    using (var nonSharpeningMask = new Mat(src.Size(), MatType.CV_32F))
+                    using (var edgeMask = new Mat(src.Size(), MatType.CV_32F))
                     {
                         // Determine edges of image, higher values = edges, lower values = noise / other non-edge features
-                        ComputeLocalStdDev(src, nonSharpeningMask, kernelSize, 0.2);
+                        ComputeLocalStdDev(src, edgeMask, kernelSize, 0.2);
 
                         // Invert the mask - 1 = non-edges, 0 = edges
-                        using (var mask = new Mat(src.Size(), MatType.CV_32F))
+                        using (var nonEdgeMask = new Mat(src.Size(), MatType.CV_32F))
                         {
-                            Cv2.Subtract(1.0, nonSharpeningMask, mask);
+                            Cv2.Subtract(1.0, edgeMask, nonEdgeMask);
 
                             // Whilst the sharpened image will have enhanced edges, the non-edges will also be sharpened.
                             // This is bad! As the noise will be enhanced. We want to ensure that the non-enhancing
@@ -342,7 +341,7 @@ namespace RenveLio.Services
 
                             // Mix in the enhanced edges: edges weigh the sharpened image, non-edges
                             // the unsharpened one.
-                            Cv2.BlendLinear(denoisedImg, dst, mask, nonSharpeningMask, dst);
+                            Cv2.BlendLinear(denoisedImg, dst, nonEdgeMask, edgeMask, dst);
                         }
                     }
                 }
@@ -429,16 +428,16 @@ namespace RenveLio.Services
             if (kernelSize % 2 == 0)
                 kernelSize += 1;
             using var localMean = new Mat();
+            using var squares = new Mat();
             using var mean_of_squares = new Mat();
-            using var variance = new Mat();
             
             // Constant borders pad with zeros, so both means are pulled down near the image edges.
             Cv2.Blur(src, localMean, new OpenCvSharp.Size(kernelSize, kernelSize), null, BorderTypes.Constant);
-            Cv2.Pow(src, 2, mean_of_squares);
-            Cv2.Blur(mean_of_squares, variance, new OpenCvSharp.Size(kernelSize, kernelSize), null, BorderTypes.Constant);
+            Cv2.Pow(src, 2, squares);
+            Cv2.Blur(squares, mean_of_squares, new OpenCvSharp.Size(kernelSize, kernelSize), null, BorderTypes.Constant);
             // Float rounding can make the variance slightly negative, and the fractional power
             // then gives NaN there.
-            Cv2.Pow(variance - localMean.Mul(localMean), pow, dst);
+            Cv2.Pow(mean_of_squares - localMean.Mul(localMean), pow, dst);
             
             // Min-max normalize to get values between 0 and 1
             Cv2.Normalize(dst, dst, 0, 1, 
@@ -550,11 +549,11 @@ namespace RenveLio.Services
 
             // Sessions group by mount id first, then by patient id with layout, then by name,
             // birth date and layout.
-            var result = data.GroupBy(data =>
+            var result = data.GroupBy(imageData =>
             {
-                var image = data.Item2;
+                var image = imageData.Metadata;
                 return image.MountId.HasValue
-                    ? data.Item2.MountId.ToString()
+                    ? image.MountId.ToString()
                     : image.PatientId.HasValue
                         ? $"{image.PatientId}:{image.MountLayout}"
                         : $"{image.FirstName}:{image.LastName}:{image.DateOfBirth}:{image.MountLayout}";
@@ -562,7 +561,7 @@ namespace RenveLio.Services
                 .Select((groupedData) =>
                 {
                     // Session fields come from the first image in each group.
-                    var sample = groupedData.First().Item2;
+                    var sample = groupedData.First().Metadata;
                     var res = new CaptureSessionSearchResult()
                     {
                         FirstName = sample.FirstName,
@@ -574,13 +573,13 @@ namespace RenveLio.Services
                     };
                     var images = groupedData.Select((imageData) => new ImageCaptureResult()
                     {
-                        Id = imageData.Item1,
-                        Url = GetImageUrl(imageData.Item1),
-                        DateTime = imageData.Item2.DateTime,
-                        Width = imageData.Item2.Width,
-                        Height = imageData.Item2.Height,
-                        IsUploaded = imageData.Item2.Uploaded,
-                        DeviceName = imageData.Item2.DeviceName
+                        Id = imageData.Id,
+                        Url = GetImageUrl(imageData.Id),
+                        DateTime = imageData.Metadata.DateTime,
+                        Width = imageData.Metadata.Width,
+                        Height = imageData.Metadata.Height,
+                        IsUploaded = imageData.Metadata.Uploaded,
+                        DeviceName = imageData.Metadata.DeviceName
                     });
                     res.Images.AddRange(images);
                     return res;
@@ -595,7 +594,7 @@ namespace RenveLio.Services
             var fileList = Directory.GetFiles(AppConstants.SCAN_BUFFER_FOLDER).ToList();
             // Only files named Scan-<number>.jpeg count, sorted numerically so Scan-10 comes after
             // Scan-9.
-            var imgFiles = fileList.Select((@file) => Path.GetFileName(@file))
+            var imgFiles = fileList.Select((file) => Path.GetFileName(file))
                 .Where(fileName => Regex.IsMatch(fileName, @"^Scan-\d+\.jpeg$")) // Only match img files
                 .Select((fileName) => new
                 {

@@ -18,9 +18,7 @@ public class TypeConverterJsonAdapter<T> : JsonConverter<T>
         var converter = TypeDescriptor.GetConverter(typeToConvert);
         // Assumes the token is a JSON string; GetString throws for numbers or objects.
         var stringValue = reader.GetString();
-        var deserialized = (T) converter.ConvertFromString(stringValue);
-        
-        return deserialized;
+        return (T) converter.ConvertFromString(stringValue);
     }
     
     public override void Write(Utf8JsonWriter writer, T objectToWrite, JsonSerializerOptions options)
@@ -35,13 +33,7 @@ public class TypeConverterJsonAdapter<T> : JsonConverter<T>
 
     public override bool CanConvert(Type typeToConvert)
     {
-        var hasTypeConverter = typeToConvert.GetCustomAttributes<TypeConverterAttribute>(true).Any();
-        if (!hasTypeConverter)
-        {
-            return false;
-        }
-        
-        return true;
+        return typeToConvert.GetCustomAttributes<TypeConverterAttribute>(true).Any();
     }
 }
 
@@ -59,13 +51,7 @@ public class TypeConverterJsonAdapterFactory : JsonConverterFactory
 {
     public override bool CanConvert(Type typeToConvert)
     {
-        var hasTypeConverter = typeToConvert.GetCustomAttributes<TypeConverterAttribute>(true).Any();
-        if (!hasTypeConverter)
-        {
-            return false;
-        }
-        
-        return true;
+        return typeToConvert.GetCustomAttributes<TypeConverterAttribute>(true).Any();
     }
 
     public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options)
