@@ -21,10 +21,10 @@ public class UpdateBackgroundService : BackgroundService
         {
             await _updateViewModel.CheckForUpdate(UpdateViewModel.UpdateNotificationFlags.UpdateAvailable, true);
             var now = DateTime.Now;
-            var midnightTick = now.AddDays(1);
+            var tomorrow = now.AddDays(1);
             // Example: at 15:30 on the 3rd this waits 16.5 hours, until 08:00 on the 4th.
             // Cancelling the token ends the delay with an exception.
-            await Task.Delay(new DateTime(midnightTick.Year, midnightTick.Month, midnightTick.Day, 8, 0, 0) - now, stoppingToken);
+            await Task.Delay(new DateTime(tomorrow.Year, tomorrow.Month, tomorrow.Day, 8, 0, 0) - now, stoppingToken);
         }
     }
 }

@@ -40,7 +40,7 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
         _updateSettings = updateSettings.Value;
 
         var updateSection = configuration.GetSection("Update");
-        _updateUrl = updateSection.GetSection("Url")?.Value ?? "https://updates.example";
+        _updateUrl = updateSection.GetSection("Url").Value ?? "https://updates.example";
 
         _updateManager = new UpdateManager(_updateUrl);
     }
@@ -51,14 +51,14 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
         {
             // Without a current version there is nothing to compare against, so the check ends
             // before contacting the feed.
-            var newVersion = _updateManager.CurrentVersion;
-            if (newVersion is null)
+            var currentVersion = _updateManager.CurrentVersion;
+            if (currentVersion is null)
                 return;
 
             _updateInfo = await _updateManager.CheckForUpdatesAsync();
 
             var updateType = UpdateType.None;
-            var foundVersion = newVersion;
+            var foundVersion = currentVersion;
 
             // A feed without deltas for the running version still offers its full release.
             var foundUpdates = _updateInfo?.DeltasToTarget.DefaultIfEmpty(_updateInfo.TargetFullRelease).ToArray();
@@ -75,11 +75,11 @@ public partial class UpdateViewModel : ObservableObject, IUpdateService
                 var lastUpdate = foundUpdates.Last();
                 // Major is compared first, so 2.0.0 over 1.9.5 is Mandatory even though its minor is
                 // lower; the minor check only runs when the major is not greater.
-                if (lastUpdate.Version.Major > newVersion?.Major)
+                if (lastUpdate.Version.Major > currentVersion.Major)
                 {
                     updateType = UpdateType.Mandatory;
                 }
-                else if (lastUpdate.Version.Minor > newVersion?.Minor)
+                else if (lastUpdate.Version.Minor > currentVersion.Minor)
                 {
                     updateType = UpdateType.Recommended;
                 }

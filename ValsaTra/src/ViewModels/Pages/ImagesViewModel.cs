@@ -129,16 +129,16 @@ public partial class ImagesViewModel : ObservableObject, INavigationAware
                     continue;
                 }
 
-                using (var imageStream = imageFile.Value.Item1)
+                using (var imageStream = imageFile.Value.Content)
                 {
                     // File.Create overwrites, so two images with the same FileName leave only the
                     // last one in the folder.
-                    using (var outputFile = File.Create(Path.Combine(outputFolder, imageFile.Value.Item2.FileName)))
+                    using (var outputFile = File.Create(Path.Combine(outputFolder, imageFile.Value.Metadata.FileName)))
                     {
                         // The returned stream may not be at its start, so it is rewound before
                         // copying to write the whole image.
                         imageStream.Seek(0, SeekOrigin.Begin);
-                        imageFile.Value.Item1.CopyTo(outputFile);
+                        imageFile.Value.Content.CopyTo(outputFile);
                     }
                 }
             }

@@ -200,7 +200,7 @@ namespace ValsaTra.ViewModels.Pages
             var result = await _contentDialogService.ShowSimpleDialogAsync(
                 new SimpleContentDialogCreateOptions
                 {
-                    Title = $"Continue last session?",
+                    Title = "Continue last session?",
                     Content = $"Would you like to continue the last capture session for\n{lastSession.FirstName} {lastSession.LastName} with a date of birth of {lastSession.DateOfBirth:d}?",
                     PrimaryButtonText = "Yes",
                     CloseButtonText = "No",
@@ -396,8 +396,8 @@ namespace ValsaTra.ViewModels.Pages
             var result = await _contentDialogService.ShowSimpleDialogAsync(
                 new SimpleContentDialogCreateOptions
                 {
-                    Title = $"Are you sure?",
-                    Content = $"Are you sure you want to delete this image?",
+                    Title = "Are you sure?",
+                    Content = "Are you sure you want to delete this image?",
                     PrimaryButtonText = "Yes",
                     CloseButtonText = "No",
                 });
