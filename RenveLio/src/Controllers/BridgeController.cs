@@ -84,7 +84,7 @@ public class BridgeController : Controller
             var patientInfo = launchPluginRequest.PatientInfo;
             if (patientInfo == null)
             {
-                return BadRequest(new { error = $"Patient info is required", service = plugin.Name });
+                return BadRequest(new { error = "Patient info is required", service = plugin.Name });
             }
 
             var result = await plugin.HandleBridgeRequestAsync(patientInfo);
@@ -94,7 +94,7 @@ public class BridgeController : Controller
                 return StatusCode(StatusCodes.Status500InternalServerError, new { error = "Bridge plugin failed to handle the request", service = plugin.Name });
             }
 
-            return Ok(new { message = $"Patient info processed successfully", service = plugin.Name });
+            return Ok(new { message = "Patient info processed successfully", service = plugin.Name });
         }
         catch (Exception ex)
         {

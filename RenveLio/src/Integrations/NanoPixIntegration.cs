@@ -306,7 +306,7 @@ namespace RenveLio.Integrations
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, $"NanoPixIntegration => Exception trying to initialize device");
+                _logger.Error(ex, "NanoPixIntegration => Exception trying to initialize device");
                 detector?.Dispose();
                 return null;
             }

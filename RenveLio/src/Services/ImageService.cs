@@ -515,7 +515,7 @@ namespace RenveLio.Services
             _contentTypeProvider.TryGetContentType(fileName, out var contentType);
             if (contentType == null)
             {
-                return Result.Fail<string>($"Cannot determine image mime type from " + fileName);
+                return Result.Fail<string>("Cannot determine image mime type from " + fileName);
             }
             var imageMetadata = new ImageMetadata()
             {
