@@ -138,7 +138,7 @@ public partial class ImagesViewModel : ObservableObject, INavigationAware
                         // The returned stream may not be at its start, so it is rewound before
                         // copying to write the whole image.
                         imageStream.Seek(0, SeekOrigin.Begin);
-                        imageFile.Value.Content.CopyTo(outputFile);
+                        imageStream.CopyTo(outputFile);
                     }
                 }
             }
